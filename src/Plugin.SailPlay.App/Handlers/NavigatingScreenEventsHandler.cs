@@ -408,7 +408,7 @@ public sealed class NavigatingScreenEventsHandler : IDisposable
                     Log.Information("The comment was not added because it had already been added earlier, order [{OrderNum}]", order.Number);
                 }
 
-                _ = Policy
+                Policy
                     .Handle<EntityAlreadyInUseException>()
                     .WaitAndRetry(
                         retryCount: 5,
@@ -467,7 +467,7 @@ public sealed class NavigatingScreenEventsHandler : IDisposable
                     Log.Information("The comment was not added because it had already been added earlier, order [{OrderNum}]", order.Number);
                 }
 
-                _ = Policy
+                Policy
                     .Handle<EntityAlreadyInUseException>()
                     .WaitAndRetry(
                         retryCount: 5,
