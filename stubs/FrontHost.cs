@@ -9,7 +9,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Screens;
-using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 
@@ -103,13 +102,7 @@ public sealed class EditSession : IEditSession
         return _changes.Count;
     }
 
-    public void ChangeOrderItemComment(string comment, IOrder order, IOrderCookingItem item)
-    {
-        if (item.Status != OrderItemStatus.New)
-            throw new ConstraintViolationException();
-        _changes.Add(() => ((Item)item).Comment = new OrderItemComment(comment, false));
-    }
-
+    public void ChangeOrderItemComment(string comment, IOrder order, IOrderCookingItem item) => _changes.Add(() => ((Item)item).Comment = new OrderItemComment(comment, false));
     public void DeleteOrderItemComment(IOrder order, IOrderCookingItem item) => _changes.Add(() => ((Item)item).Comment = null);
     public void DeletePrintedOrderItemComment(IOrder order, IOrderCookingItem item) => _changes.Add(() => ((Item)item).Comment = new OrderItemComment(item.Comment.Comment, true));
     public void AddOrderExternalData(string key, string value, IOrder order) => _changes.Add(() => ((Order)order).ExternalData[key] = value);
@@ -134,7 +127,7 @@ public sealed class Order : IOrder
 public sealed class Item : IOrderCookingItem
 {
     public decimal Sum { get; set; }
-    public OrderItemStatus Status { get; set; }
+    public OrderItemStatus Status { get; }
     public OrderItemComment Comment { get; set; }
 }
 

@@ -7,13 +7,7 @@ using Resto.Front.Api.UI;
 
 namespace Ninject
 {
-    public interface IKernel
-    {
-        BindingToSyntax<T> Bind<T>();
-        T Get<T>();
-    }
-
-    public sealed class StandardKernel : IKernel
+    public sealed class StandardKernel
     {
         private readonly Dictionary<Type, Type> _bindings = new();
 

@@ -95,7 +95,6 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderItemStatus
     {
         New,
-        Printed,
     }
 
     public sealed record DiscountType(string Name);

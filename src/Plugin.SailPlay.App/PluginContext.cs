@@ -16,7 +16,7 @@ public static class PluginContext
     public static IOperationService Operations { get; set; }
     public static INotificationService Notifications { get; set; }
     public static Settings Settings { get; set; }
-    public static IKernel Kernel { get; set; }
+    public static StandardKernel Kernel { get; set; }
     public static IReissClientService ReissClientService { get; set; }
     public static UserClient UserClient { get; set; }
     public static YPayService YPayService { get; set; }

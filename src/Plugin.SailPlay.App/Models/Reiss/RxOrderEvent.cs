@@ -2,11 +2,7 @@ namespace Plugin.SailPlay.App.Models.Reiss;
 
 public sealed class RxOrderEvent
 {
-    public RxOrderEvent()
-    {
-    }
-
-    public RxOrderEvent(Guid orderId) => OrderId = orderId;
+    public RxOrderEvent(Guid orderId = default) => OrderId = orderId;
 
     public Guid OrderId { get; set; }
 }

@@ -1,10 +1,8 @@
 namespace Plugin.SailPlay.App.Clients.SailPlay.Params;
 
-public sealed class UserIdParam
+public sealed class UserIdParam(string value)
 {
-    private UserIdParam(string value) => Value = value;
-
-    public string Value { get; }
+    public string Value => value;
 
     public static class Phone
     {
