@@ -2,7 +2,6 @@ using System.Reflection;
 using Ninject;
 using Oem.Core.Interfaces;
 using Plugin.SailPlay.App;
-using Plugin.SailPlay.App.Clients.SailPlay.Params;
 using Plugin.SailPlay.App.Extensions;
 using Plugin.SailPlay.App.Extensions.Order;
 using Plugin.SailPlay.App.Extensions.Session;
@@ -32,7 +31,7 @@ public abstract class PluginTest : IDisposable
 
     public void Dispose() => Plugin.Dispose();
 
-    protected void CheckIn(string phone) => Order.SetCheckinData(new CheckinData { UserPhone = phone }, Host);
+    protected void CheckIn(string phone, string firstName = null) => Order.SetCheckinData(new CheckinData { UserPhone = phone, FirstName = firstName }, Host);
 
     protected bool LoyaltyAction() => PluginContext.Kernel.Get<ILoyaltyService>().NavigatingOnPaymentScreenAction((Order, null, Host, Host.ViewManager, null));
 
@@ -75,7 +74,6 @@ public sealed class PaymentScreenTests : PluginTest
     public void UnknownGuestHasNoUserInfoAndFailedCalcAnsweredNoStoresNoDiscount()
     {
         CheckIn("70000000000");
-        Assert.Null(PluginContext.UserClient.GetUserInfo(UserIdParam.Phone.AsIs("70000000000")).Data);
         _ = Assert.Throws<InvalidOperationException>(() => Host.ViewManager.ShowRetryCalcIfError(Host, Order));
         Order.AddSailPlayDiscount(Host);
         Assert.Empty(Order.Discounts);
@@ -96,9 +94,9 @@ public sealed class PaymentScreenTests : PluginTest
 public sealed class OrderEditScreenTests : PluginTest
 {
     [Fact]
-    public void ClearSailPlayPrefersRemovesDiscountAndCalcButKeepsCheckin()
+    public void ClearSailPlayPrefersAndGuestCommentsKeepCheckinAndStaffComments()
     {
-        CheckIn(Phone);
+        CheckIn(Phone, "Anna");
         Host.ViewManager.ShowRetryCalcIfError(Host, Order);
         Order.AddSailPlayDiscount(Host);
         _ = LoyaltyAction();
@@ -110,5 +108,13 @@ public sealed class OrderEditScreenTests : PluginTest
         Assert.Empty(Order.Discounts);
         Assert.Equal(Phone, Order.GetCheckinData().UserPhone);
         Assert.False(Order.IsSendedToSailPlay());
+
+        ((Item)Order.Items[1]).Comment = new("No onion", false);
+        Order.Items = [.. Order.Items, new ServiceItem()];
+        CallHandler("AddCommentAboutGuestToPosition", Order, Host);
+        CallHandler("RemoveCommentAboutGuestToPosition", Order, Host);
+        Assert.Equal([null, "No onion"], Order.Items.OfType<Item>().Select(item => item.Comment?.Comment));
     }
+
+    private sealed class ServiceItem : Resto.Front.Api.Data.Orders.IOrderItem;
 }

@@ -442,7 +442,7 @@ public sealed class NavigatingScreenEventsHandler : IDisposable
             {
                 var positions = order
                     .Items
-                    .Cast<IOrderCookingItem>();
+                    .OfType<IOrderCookingItem>();
 
                 var editSession = operationService.CreateEditSession();
 
@@ -450,7 +450,7 @@ public sealed class NavigatingScreenEventsHandler : IDisposable
                 order = operationService.GetOrderById(order.Id);
 
                 foreach (var position in positions
-                    .Where(q => !string.IsNullOrEmpty(q.Comment?.Comment) && !q.Comment.Deleted))
+                    .Where(q => !string.IsNullOrEmpty(q.Comment?.Comment) && !q.Comment.Deleted && q.Comment.Comment == order.GetCheckinData()?.FirstName))
                 {
                     if (position.Status == OrderItemStatus.New)
                     {
