@@ -18,16 +18,23 @@ public static class ActionSelectorView
         var window = ViewSession.CreateView(new StackPanel { Children = { message, phone, checkin } });
         checkin.Click += (_, _) =>
         {
-            var user = PluginContext.UserClient.GetUserInfo(UserIdParam.Phone.AsIs(phone.Text)).Data;
-            if (user == null)
+            try
             {
-                message.Text = "Guest not found";
-                return;
-            }
+                var user = PluginContext.UserClient.GetUserInfo(UserIdParam.Phone.AsIs(phone.Text)).Data;
+                if (user == null)
+                {
+                    message.Text = "Guest not found";
+                    return;
+                }
 
-            operationService.GetOrderById(orderId).SetCheckinData(new CheckinData { UserPhone = phone.Text, FirstName = user.FirstName }, operationService);
-            onClose(true);
-            window.Close();
+                operationService.GetOrderById(orderId).SetCheckinData(new CheckinData { UserPhone = phone.Text, FirstName = user.FirstName }, operationService);
+                onClose(true);
+                window.Close();
+            }
+            catch
+            {
+                message.Text = "Check-in failed";
+            }
         };
         return window;
     }
