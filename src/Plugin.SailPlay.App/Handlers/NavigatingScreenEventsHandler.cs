@@ -74,7 +74,7 @@ public sealed class NavigatingScreenEventsHandler : IDisposable
 
             try
             {
-                var editSession = arg.operationService.CreateEditSession()
+                _ = arg.operationService.CreateEditSession()
                     .ClearSailPlayPrefers(arg.order)
                     .SubmitChanges(arg.operationService);
             }
