@@ -383,8 +383,7 @@ public sealed class NavigatingScreenEventsHandler : IDisposable
 
                 var positions = order
                     .Items
-                    .Where(item => item is IOrderCookingItem)
-                    .Cast<IOrderCookingItem>()
+                    .OfType<IOrderCookingItem>()
                     .Where(item => string.IsNullOrEmpty(item.Comment?.Comment));
 
                 var editSession = operationService.CreateEditSession();
